@@ -39,6 +39,7 @@ namespace Taldeno
         public App()
         {
             InitializeComponent();
+            DuoApi.ApiHost = Environment.GetEnvironmentVariable("TALDENO_API_HOST") ?? DuoApi.ApiHost;
             Suspending += OnSuspending;
             try
             {
@@ -78,6 +79,7 @@ namespace Taldeno
             {
                 // Create a Frame to act as the navigation context and navigate to the first page
                 rootFrame = new Frame();
+                rootFrame.NavigationFailed += OnNavigationFailed;
 
                 //Associate the frame with a SuspensionManager key                                
                 SuspensionManager.RegisterFrame(rootFrame, "appFrame");
@@ -176,7 +178,7 @@ namespace Taldeno
                     {
                         // NotFound for the stored user id means the login is no longer usable, so
                         // the app logs out and shows the login page.
-                        if (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
+                        if (ex.StatusCode == Windows.Web.Http.HttpStatusCode.NotFound)
                         {
                             // re-authenticate
                             await DuoApp.Logout();
@@ -189,7 +191,7 @@ namespace Taldeno
                         {
                             // Gone is passed as "KILL_SWITCH" so DisconnectedPage can tell it
                             // apart from other HTTP failures, which pass an empty string.
-                            rootFrame.Navigate(typeof(DisconnectedPage), ex.StatusCode == System.Net.HttpStatusCode.Gone ? "KILL_SWITCH" : "");
+                            rootFrame.Navigate(typeof(DisconnectedPage), ex.StatusCode == Windows.Web.Http.HttpStatusCode.Gone ? "KILL_SWITCH" : "");
                         }
                     }
                     catch
@@ -240,6 +242,16 @@ namespace Taldeno
 
             // Ensure the current window is active
             Window.Current.Activate();
+        }
+
+        /// <summary>
+        /// Puts back the content transitions once the first page is shown, and stops listening.
+        /// </summary>
+        private void RootFrame_FirstNavigated(object sender, NavigationEventArgs e)
+        {
+            var rootFrame = sender as Frame;
+            rootFrame.ContentTransitions = this.transitions ?? new TransitionCollection() { new NavigationThemeTransition() };
+            rootFrame.Navigated -= this.RootFrame_FirstNavigated;
         }
 
         /// <summary>

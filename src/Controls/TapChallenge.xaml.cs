@@ -19,8 +19,8 @@ namespace Taldeno.Controls
         public static readonly double AnimationDuration = 150;
 
         /// <summary>
-        /// This map is read when a tile is sent back, but it is only filled from code outside this
-        /// file. A missing key makes that lookup throw.
+        /// Each bank tile's first position, recorded in responseButton_Loaded and read when the
+        /// tile is sent back.
         /// </summary>
         private readonly Dictionary<Button, Point> _initialBankButtonPositions;
 
@@ -92,6 +92,36 @@ namespace Taldeno.Controls
             }
 
             e.Handled = true;
+        }
+
+        private void responseButton_Loaded(object sender, RoutedEventArgs e)
+        {
+            Button responseButton = (Button)sender;
+            responseButton.Loaded -= responseButton_Loaded;
+            Button bankButton = (Button)responseButton.Tag;
+
+            if (!_initialBankButtonPositions.ContainsKey(bankButton))
+            {
+                _initialBankButtonPositions[bankButton] = GraphicsUtils.GetPosition(bankButton, this);
+            }
+            var originalPos = _initialBankButtonPositions[bankButton];
+            Point pos = GraphicsUtils.GetPosition(responseButton, this);
+            var tt = (TranslateTransform)bankButton.RenderTransform;
+            bankButton.IsEnabled = false;
+
+            // The bank tile flies to its slot on the answer line; there the answer tile takes its
+            // place and the bank keeps an empty, coloured slot.
+            GraphicsUtils.AnimateDouble(tt, "X", 0, pos.X - originalPos.X, AnimationDuration);
+            Storyboard animation = GraphicsUtils.AnimateDouble(tt, "Y", 0, pos.Y - originalPos.Y, AnimationDuration);
+            animation.Completed += (_, __) =>
+            {
+                responseButton.Opacity = 1;
+                bankButton.Opacity = 0;
+                ((Border)bankButton.Parent).Background = GraphicsUtils.GetThemeBrush("DuoGray");
+                responseButton.Tapped += responseButton_Tapped;
+            };
+
+            UpdateGuess();
         }
 
         private void responseButton_Tapped(object sender, TappedRoutedEventArgs e)

@@ -11,7 +11,6 @@ using Windows.UI.Xaml.Shapes;
 using Taldeno.Extensions;
 using Taldeno.Models;
 using Taldeno.Util;
-using Taldeno.Views;
 using Windows.UI.Xaml.Controls;
 using Windows.UI.Xaml.Input;
 using Windows.System;

@@ -165,7 +165,7 @@ namespace Taldeno.Models {
             SupportedDirections = DetermineSupportedDirections(ServerSupportedCourses);
         }
 
-        [JsonProperty(PropertyName = "courses")]
+        [JsonProperty(PropertyName = "courses", ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public Dictionary<string, string[]> ServerSupportedCourses {
             get { return _serverSupportedDirections; }
             set {

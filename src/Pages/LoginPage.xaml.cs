@@ -124,8 +124,8 @@ namespace Taldeno.Pages
             _screenHistory.Push(CourseScreen);
 
             courses.ItemsSource = DuoApp.GetSupportedDirectionList(
-                nameKey: Utils.GetStyle("IntroCourseName"),
-                categoryKey: Utils.GetStyle("IntroCourseCategory")
+                courseStyle: Utils.GetStyle("IntroCourseName"),
+                categoryStyle: Utils.GetStyle("IntroCourseCategory")
             );
         }
 

@@ -224,8 +224,8 @@ namespace Taldeno.Pages
 										   Utils.GetString("sessionEndConfirmation/title"));
 			dialog.Commands.Add(new UICommand(Utils.GetString("sessionEndConfirmation/quit")) { Id = 0 });
 			dialog.Commands.Add(new UICommand(Utils.GetString("sessionEndConfirmation/stay")) { Id = 1 });
-			dialog.CancelFocusIndex = 1;
-			dialog.DefaultFocusIndex = 1;
+			dialog.CancelCommandIndex = 1;
+			dialog.DefaultCommandIndex = 1;
 			dialog.Title = "";
 			// The continuation runs on the UI context because it touches the Frame.
 			dialog.ShowAsync().AsTask().ContinueWith(op =>
@@ -780,6 +780,13 @@ namespace Taldeno.Pages
 			// without a jump.
 			_pressedY = e.GetCurrentPoint(this).Position.Y - ribbonTransform.Y;
 			this.ribbon.PointerMoved += ribbon_PointerMoved;
+			e.Handled = true;
+		}
+
+		private void ribbon_PointerReleased(object sender, PointerRoutedEventArgs e)
+		{
+			// Ends the drag that ribbon_PointerPressed began.
+			this.ribbon.PointerMoved -= ribbon_PointerMoved;
 			e.Handled = true;
 		}
 

@@ -82,7 +82,7 @@ namespace Taldeno.Util
                 AnimateDouble(viewbox, "Opacity", from: 0, to: 1, ms: 500);
         }
 
-        public static Storyboard AnimateDouble(DependencyObject element, string property, double from, double to, double ms, bool linearEasing = false)
+        public static Storyboard AnimateDouble(DependencyObject element, string property, double from, double to, double ms, bool linearEasing = false, bool autoReverse = false, bool repeat = false)
         {
             var duration = new Duration(TimeSpan.FromMilliseconds(ms));
             var sb = new Storyboard { Duration = duration };
@@ -92,8 +92,13 @@ namespace Taldeno.Util
                 From = from,
                 To = to,
                 Duration = duration,
-                EnableDependentAnimation = true
+                EnableDependentAnimation = true,
+                AutoReverse = autoReverse
             };
+            if (repeat)
+            {
+                sb.RepeatBehavior = RepeatBehavior.Forever;
+            }
             if (!linearEasing)
             {
                 // Eased by default; passing linearEasing gives a constant rate.
@@ -178,7 +183,7 @@ namespace Taldeno.Util
             return false;
         }
 
-        public static void SetChromeColors(object backgroundBrush, bool darkForeground)
+        public static void SetChromeColors(object backgroundBrush, bool darkForeground = false, bool transparent = true)
         {
         }
 

@@ -202,7 +202,7 @@ namespace Taldeno.Util
                     // way.
                     if (requestMessage.RequestUri.AbsoluteUri.Contains(DuoApi.ApiHost))
                     {
-                        LoggingUtils.Log("error", details: response);
+                        LoggingUtils.Log("error", null, response: response);
                     }
                     throw new HttpException(response);
                 }
