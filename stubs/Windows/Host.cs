@@ -486,7 +486,8 @@ namespace Windows.UI.Xaml
                 case TextBox t: Line(sb, indent, "textbox" + name, (t.Text.Length > 0 ? "\"" + t.Text + "\"" : "(" + t.PlaceholderText + ")") + state); return;
                 case PasswordBox p: Line(sb, indent, "password" + name, (p.Password.Length > 0 ? new string('*', p.Password.Length) : "(" + p.PlaceholderText + ")") + state); return;
                 case RichTextBlock r:
-                    Line(sb, indent, "text" + name, Inline(r));
+                    var inline = Inline(r);
+                    if (inline.Trim().Length > 0) Line(sb, indent, "text" + name, inline.TrimEnd());
                     return;
                 case TextBlock t:
                     if (!string.IsNullOrEmpty(t.Text)) Line(sb, indent, "text" + name, t.Text);
