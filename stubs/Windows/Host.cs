@@ -524,7 +524,7 @@ namespace Windows.UI.Xaml
 
         static void Line(StringBuilder sb, string indent, string kind, string text)
         {
-            sb.AppendLine(indent + kind + ": " + text);
+            sb.AppendLine(indent + kind + ": " + text?.Replace('\u00A0', ' '));
         }
 
         sealed class DispatcherContext : SynchronizationContext
