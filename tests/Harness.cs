@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Taldeno.Tests
 {
-    public record User(long Id, string Jwt);
+    public record Account(long Id, string Jwt);
 
     /// <summary>
     /// The server stand-in, started in process over HTTPS on a free port; the program finds it
@@ -46,18 +46,18 @@ namespace Taldeno.Tests
                 response.Headers.TryGetValues("JWT", out var jwts) ? jwts.First() : null);
         }
 
-        public User Trial(string learning = "es", string from = "en")
+        public Account Trial(string learning = "es", string from = "en")
         {
             var answer = Call("POST", V + "/users", new { fromLanguage = from, learningLanguage = learning, timezone = "UTC" });
-            return new User((long)answer.Json["id"], answer.Jwt);
+            return new Account((long)answer.Json["id"], answer.Jwt);
         }
 
-        public JsonNode Patch(User user, object body) { return Call("PATCH", V + "/users/" + user.Id, body, user.Jwt).Json; }
+        public JsonNode Patch(Account user, object body) { return Call("PATCH", V + "/users/" + user.Id, body, user.Jwt).Json; }
 
-        public JsonNode Get(User user) { return Call("GET", V + "/users/" + user.Id, null, user.Jwt).Json; }
+        public JsonNode Get(Account user) { return Call("GET", V + "/users/" + user.Id, null, user.Jwt).Json; }
 
         /// <summary>A trial user with a daily goal, registered when an email is given.</summary>
-        public User Learner(string email = null, string learning = "es", int goal = 20)
+        public Account Learner(string email = null, string learning = "es", int goal = 20)
         {
             var user = Trial(learning);
             Patch(user, new { xpGoal = goal });
@@ -66,7 +66,7 @@ namespace Taldeno.Tests
         }
 
         /// <summary>Finishes a session of the given kind with every challenge right, as the client would.</summary>
-        public JsonNode Finish(User user, object parameters)
+        public JsonNode Finish(Account user, object parameters)
         {
             var session = Call("POST", V + "/sessions", parameters, user.Jwt).Json;
             foreach (var challenge in session["challenges"].AsArray()) challenge["correct"] = true;
@@ -91,7 +91,7 @@ namespace Taldeno.Tests
 
         protected AppTest(Server server) { Server = server; }
 
-        protected string Launch(User user = null, string arguments = "", Dictionary<string, object> settings = null, string folder = null)
+        protected string Launch(Account user = null, string arguments = "", Dictionary<string, object> settings = null, string folder = null)
         {
             Folder = folder ?? Directory.CreateTempSubdirectory("taldeno").FullName;
             ApplicationData.Open(Folder);

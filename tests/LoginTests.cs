@@ -23,7 +23,7 @@ namespace Taldeno.Tests
             Assert.Contains("== HomePage ==", Do("tap Regular: 20 XP a day"));
             var user = Call(() => DuoApp.User);
             Assert.True(user.IsTrialUser);
-            var stored = Server.Get(new User(user.Id, Call(() => DuoApp.Settings.JWT)));
+            var stored = Server.Get(new Account(user.Id, Call(() => DuoApp.Settings.JWT)));
             Assert.Equal("es", (string)stored["learningLanguage"]);
             Assert.Equal(20, (int)stored["xpGoal"]);
         }
