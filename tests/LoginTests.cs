@@ -32,7 +32,7 @@ namespace Taldeno.Tests
         public void LogInChecksTheFieldsAndTheAnswers()
         {
             var email = Email();
-            Server.Learner(email);
+            var user = Server.Learner(email);
             Launch();
             Do("tap login", "type loginUsername " + email);
             Assert.Contains("button loginOk: Log in (disabled)", Do("look"));
@@ -45,6 +45,7 @@ namespace Taldeno.Tests
             Assert.Equal("loginPassword", Call(() => ((Windows.UI.Xaml.FrameworkElement)FocusManager.GetFocusedElement()).Name));
             Assert.Contains("== HomePage ==", Do("type loginPassword secret1", "enter loginPassword"));
             Assert.Equal(email, Call(() => DuoApp.User.Email));
+            Assert.Equal(user.Id, Call(() => Taldeno.Util.NetworkUtils.GetLoggedInUserId()));
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace Windows.UI.Xaml.Controls
 
     public enum Orientation { Vertical, Horizontal }
     public enum ListViewSelectionMode { None, Single, Multiple, Extended }
-    public enum Symbol { Pin = 57665, UnPin = 57750, Volume = 57671, Setting = 57621, Mail = 57605, People = 57669, Add = 57609, Cancel = 57610, Repeat = 57637, Contact = 57661 }
+    public enum Symbol { Repeat = 57637, Pin = 57665, UnPin = 57750 }
 
     public class Control : FrameworkElement
     {
@@ -45,12 +45,8 @@ namespace Windows.UI.Xaml.Controls
         public bool IsTabStop { get; set; } = true;
         public Brush Foreground { get; set; }
         public Brush Background { get; set; }
-        public Brush BorderBrush { get; set; }
-        public Thickness BorderThickness { get; set; }
         public Thickness Padding { get; set; }
         public double FontSize { get; set; } = 15;
-        public HorizontalAlignment HorizontalContentAlignment { get; set; }
-        public VerticalAlignment VerticalContentAlignment { get; set; }
 
         public bool Focus(FocusState value)
         {
@@ -73,8 +69,7 @@ namespace Windows.UI.Xaml.Controls
         internal override Size MeasureOverride(Size available)
         {
             var content = base.MeasureOverride(available);
-            return Sized(new Size(content.Width + Padding.Left + Padding.Right + BorderThickness.Left + BorderThickness.Right,
-                content.Height + Padding.Top + Padding.Bottom + BorderThickness.Top + BorderThickness.Bottom));
+            return Sized(new Size(content.Width + Padding.Left + Padding.Right, content.Height + Padding.Top + Padding.Bottom));
         }
     }
 
@@ -138,8 +133,6 @@ namespace Windows.UI.Xaml.Controls
             }
         }
 
-        public DataTemplate ContentTemplate { get; set; }
-
         internal override IEnumerable<DependencyObject> TreeChildren() { if (_presented != null) yield return _presented; }
     }
 
@@ -162,7 +155,6 @@ namespace Windows.UI.Xaml.Controls
         AppBar _bottomAppBar;
 
         public Frame Frame { get; internal set; }
-        public NavigationCacheMode NavigationCacheMode { get; set; }
 
         public AppBar BottomAppBar
         {
@@ -293,9 +285,7 @@ namespace Windows.UI.Xaml.Controls
         public ColumnDefinitionCollection ColumnDefinitions { get; } = new ColumnDefinitionCollection();
 
         public static void SetRow(FrameworkElement element, int value) { element.SetValue(RowProperty, value); }
-        public static int GetRow(FrameworkElement element) { return (int)element.GetValue(RowProperty); }
         public static void SetColumn(FrameworkElement element, int value) { element.SetValue(ColumnProperty, value); }
-        public static int GetColumn(FrameworkElement element) { return (int)element.GetValue(ColumnProperty); }
         public static void SetRowSpan(FrameworkElement element, int value) { element.SetValue(RowSpanProperty, value); }
         public static void SetColumnSpan(FrameworkElement element, int value) { element.SetValue(ColumnSpanProperty, value); }
     }
@@ -335,12 +325,8 @@ namespace Windows.UI.Xaml.Controls
     public class Canvas : Panel
     {
         public static readonly DependencyProperty ZIndexProperty = DependencyProperty.RegisterAttached("ZIndex", typeof(int), typeof(Canvas), new PropertyMetadata(0));
-        public static readonly DependencyProperty LeftProperty = DependencyProperty.RegisterAttached("Left", typeof(double), typeof(Canvas), new PropertyMetadata(0d));
-        public static readonly DependencyProperty TopProperty = DependencyProperty.RegisterAttached("Top", typeof(double), typeof(Canvas), new PropertyMetadata(0d));
 
         public static void SetZIndex(UIElement element, int value) { element.SetValue(ZIndexProperty, value); }
-        public static void SetLeft(UIElement element, double length) { element.SetValue(LeftProperty, length); }
-        public static void SetTop(UIElement element, double length) { element.SetValue(TopProperty, length); }
     }
 
     [ContentProperty(Name = "Child")]
@@ -355,10 +341,7 @@ namespace Windows.UI.Xaml.Controls
         }
 
         public Brush Background { get; set; }
-        public Brush BorderBrush { get; set; }
-        public Thickness BorderThickness { get; set; }
         public Thickness Padding { get; set; }
-        public CornerRadius CornerRadius { get; set; }
 
         internal override IEnumerable<DependencyObject> TreeChildren() { if (_child != null) yield return _child; }
 
@@ -405,7 +388,6 @@ namespace Windows.UI.Xaml.Controls
         public Brush Foreground { get; set; }
         public double FontSize { get; set; } = 15;
         public TextWrapping TextWrapping { get; set; } = TextWrapping.NoWrap;
-        public TextAlignment TextAlignment { get; set; }
         public Thickness Padding { get; set; }
 
         internal override Size MeasureOverride(Size available)
@@ -452,9 +434,7 @@ namespace Windows.UI.Xaml.Controls
         public string PlaceholderText { get; set; }
         public InputScope InputScope { get; set; }
         public bool IsTextPredictionEnabled { get; set; } = true;
-        public bool IsSpellCheckEnabled { get; set; }
         public TextWrapping TextWrapping { get; set; }
-        public bool AcceptsReturn { get; set; }
         public event TextChangedEventHandler TextChanged { add { On("TextChanged", value); } remove { Off("TextChanged", value); } }
     }
 
@@ -502,8 +482,6 @@ namespace Windows.UI.Xaml.Controls
         bool _isOn;
 
         public object Header { get; set; }
-        public object OnContent { get; set; }
-        public object OffContent { get; set; }
         public event RoutedEventHandler Toggled { add { On("Toggled", value); } remove { Off("Toggled", value); } }
 
         public bool IsOn
@@ -675,8 +653,6 @@ namespace Windows.UI.Xaml.Controls
 
     public class ListView : ListViewBase { }
 
-    public class GridView : ListViewBase { }
-
     public class ListViewItem : SelectorItem
     {
         protected override void OnTapped(TappedRoutedEventArgs e)
@@ -710,8 +686,6 @@ namespace Windows.UI.Xaml.Controls
             Loaded += (s, e) => { if (!_raised) RaiseItem(_selectedIndex, true); };
             Unloaded += (s, e) => _raised = false;
         }
-
-        public object SelectedItem { get { return _selectedIndex >= 0 && _selectedIndex < Containers.Count ? Containers[_selectedIndex].Content : null; } }
 
         public int SelectedIndex
         {
@@ -812,7 +786,6 @@ namespace Windows.UI.Xaml.Navigation
     public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
 
     public enum NavigationMode { New, Back, Forward, Refresh }
-    public enum NavigationCacheMode { Disabled, Required, Enabled }
 
     public sealed class NavigationEventArgs
     {
@@ -861,10 +834,7 @@ namespace Windows.UI.Xaml.Input
         public bool Handled { get { return HandledCore; } set { HandledCore = value; } }
     }
 
-    public sealed class Pointer
-    {
-        public uint PointerId { get; internal set; }
-    }
+    public sealed class Pointer { }
 
     public sealed class PointerRoutedEventArgs : RoutedEventArgs
     {

@@ -620,7 +620,6 @@ namespace Windows.UI.ViewManagement
     public sealed class InputPaneVisibilityEventArgs
     {
         public Windows.Foundation.Rect OccludedRect { get; internal set; }
-        public bool EnsuredFocusedElementInView { get; set; }
     }
 
     public sealed class InputPane

@@ -29,7 +29,6 @@ namespace Windows.UI
     {
         public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
         public static Color White { get { return Color.FromArgb(255, 255, 255, 255); } }
-        public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
     }
 }
 
@@ -178,7 +177,7 @@ namespace Windows.UI.Xaml.Media.Animation
     public struct RepeatBehavior
     {
         public double Count { get; set; }
-        public bool IsForever { get; private set; }
+        internal bool IsForever { get; private set; }
         public static RepeatBehavior Forever { get { return new RepeatBehavior { IsForever = true }; } }
     }
 
@@ -219,7 +218,6 @@ namespace Windows.UI.Xaml.Media.Animation
 
         public static void SetTarget(Timeline timeline, DependencyObject target) { timeline.SetValue(TargetProperty, target); }
 
-        public static void SetTargetProperty(Timeline element, string path) { element.SetValue(TargetPropertyProperty, path); }
 
         public void Begin()
         {

@@ -49,40 +49,23 @@ namespace Windows.ApplicationModel.Resources
                 .Select(e => new KeyValuePair<string, string>(e.Key.Substring(prefix.Length), e.Value)).ToList();
         }
 
-        // The strings of the current language over the English ones, read again when the language changes.
+        // The strings of the current language (English when it has none), read again when the language changes.
         static Dictionary<string, string> Table()
         {
             var language = Windows.Globalization.ApplicationLanguages.PrimaryLanguageOverride;
-            if (string.IsNullOrEmpty(language)) language = Windows.Globalization.ApplicationLanguages.Languages.FirstOrDefault() ?? "en";
+            if (string.IsNullOrEmpty(language)) language = Windows.Globalization.ApplicationLanguages.Languages[0];
             lock (Gate)
             {
-                if (_table == null || !string.Equals(language, _language, StringComparison.OrdinalIgnoreCase))
+                if (_table == null || language != _language)
                 {
-                    var table = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var file in new[] { Find("en"), Find(language) }.Where(f => f != null).Distinct())
-                        foreach (var data in XDocument.Load(file).Root.Elements("data"))
-                            if (data.Attribute("name") != null && data.Attribute("type") == null)
-                                table[data.Attribute("name").Value] = (string)data.Element("value") ?? "";
-                    _table = table;
+                    var file = new[] { language, language.Split('-')[0], "en" }
+                        .Select(l => Path.Combine(AppContext.BaseDirectory, "Strings", l, "Resources.resw")).First(File.Exists);
+                    _table = XDocument.Load(file).Root.Elements("data")
+                        .ToDictionary(d => (string)d.Attribute("name"), d => (string)d.Element("value"), StringComparer.OrdinalIgnoreCase);
                     _language = language;
                 }
                 return _table;
             }
-        }
-
-        // Strings/<tag>/Resources.resw, else the folder of its first subtag, else one of that subtag's regions.
-        static string Find(string language)
-        {
-            var primary = language.Split('-')[0];
-            var file = Windows.Storage.AppFiles.Find("Strings/" + language + "/Resources.resw")
-                ?? Windows.Storage.AppFiles.Find("Strings/" + primary + "/Resources.resw");
-            if (file != null) return file;
-            var strings = Windows.Storage.AppFiles.Find("Strings");
-            if (strings == null || !Directory.Exists(strings)) return null;
-            return Directory.GetDirectories(strings).OrderBy(d => d, StringComparer.Ordinal)
-                .Where(d => Path.GetFileName(d).StartsWith(primary + "-", StringComparison.OrdinalIgnoreCase))
-                .Select(d => Windows.Storage.AppFiles.Find("Strings/" + Path.GetFileName(d) + "/Resources.resw"))
-                .FirstOrDefault(f => f != null);
         }
     }
 }

@@ -34,8 +34,6 @@ namespace Windows.UI.Xaml
     public sealed class DependencyPropertyChangedEventArgs
     {
         public DependencyProperty Property { get; internal set; }
-        public object OldValue { get; internal set; }
-        public object NewValue { get; internal set; }
     }
 
     public class PropertyMetadata
@@ -96,7 +94,7 @@ namespace Windows.UI.Xaml
             var old = GetValue(dp);
             _values[dp] = value;
             if (!Equals(old, value) && dp.Metadata.PropertyChangedCallback != null)
-                dp.Metadata.PropertyChangedCallback(this, new DependencyPropertyChangedEventArgs { Property = dp, OldValue = old, NewValue = value });
+                dp.Metadata.PropertyChangedCallback(this, new DependencyPropertyChangedEventArgs { Property = dp });
         }
 
         internal virtual IEnumerable<DependencyObject> TreeChildren() { return Enumerable.Empty<DependencyObject>(); }
@@ -254,10 +252,6 @@ namespace Windows.UI.Xaml
         public object Tag { get; set; }
         public double Width { get; set; } = double.NaN;
         public double Height { get; set; } = double.NaN;
-        public double MinWidth { get; set; }
-        public double MinHeight { get; set; }
-        public double MaxWidth { get; set; } = double.PositiveInfinity;
-        public double MaxHeight { get; set; } = double.PositiveInfinity;
         public Thickness Margin { get; set; }
         public HorizontalAlignment HorizontalAlignment { get; set; } = HorizontalAlignment.Stretch;
         public VerticalAlignment VerticalAlignment { get; set; } = VerticalAlignment.Stretch;
@@ -535,7 +529,6 @@ namespace Windows.UI.Xaml
     public enum HorizontalAlignment { Left, Center, Right, Stretch }
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
     public enum TextWrapping { NoWrap = 1, Wrap = 2, WrapWholeWords = 3 }
-    public enum TextAlignment { Center, Left, Right, Justify }
     public enum FocusState { Unfocused, Pointer, Keyboard, Programmatic }
     public enum GridUnitType { Auto, Pixel, Star }
 
@@ -547,15 +540,6 @@ namespace Windows.UI.Xaml
         public double Top { get; set; }
         public double Right { get; set; }
         public double Bottom { get; set; }
-    }
-
-    public struct CornerRadius
-    {
-        public CornerRadius(double uniformRadius) { TopLeft = TopRight = BottomRight = BottomLeft = uniformRadius; }
-        public double TopLeft { get; set; }
-        public double TopRight { get; set; }
-        public double BottomRight { get; set; }
-        public double BottomLeft { get; set; }
     }
 
     public struct GridLength
@@ -588,11 +572,7 @@ namespace Windows.UI.Xaml.Markup
         Type UnderlyingType { get; }
     }
 
-    public struct XmlnsDefinition
-    {
-        public string XmlNamespace { get; set; }
-        public string Namespace { get; set; }
-    }
+    public struct XmlnsDefinition { }
 
     public interface IXamlMetadataProvider
     {
@@ -618,7 +598,6 @@ namespace Windows.ApplicationModel
     public sealed class SuspendingOperation
     {
         internal readonly List<SuspendingDeferral> Deferrals = new List<SuspendingDeferral>();
-        public DateTimeOffset Deadline { get; } = DateTimeOffset.Now.AddSeconds(5);
 
         public SuspendingDeferral GetDeferral()
         {
