@@ -53,7 +53,7 @@ namespace Taldeno.Tests
         }
 
         [Fact]
-        public void BatchedCallsAreAnsweredByOneRequest()
+        public async Task BatchedCallsAreAnsweredByOneRequest()
         {
             var user = Server.Learner();
             ApplicationData.Open(Directory.CreateTempSubdirectory("taldeno").FullName);
@@ -63,13 +63,13 @@ namespace Taldeno.Tests
             var config = DuoApi.GetConfig(batch);
             var fetched = DuoApi.GetUser(user.Id, batch);
             Assert.False(config.IsCompleted);
-            batch.Hydrate(DuoApi.GetBatchResponse(batch).GetAwaiter().GetResult());
-            Assert.Equal(Server.Url.Substring("https://".Length), config.GetAwaiter().GetResult().DictionaryHost);
-            Assert.Equal(user.Id, fetched.GetAwaiter().GetResult().Id);
+            batch.Hydrate(await DuoApi.GetBatchResponse(batch));
+            Assert.Equal(Server.Url.Substring("https://".Length), (await config).DictionaryHost);
+            Assert.Equal(user.Id, (await fetched).Id);
         }
 
         [Fact]
-        public void HydrationAnswersCallersInOrderAndLeavesTheRestWaiting()
+        public async Task HydrationAnswersCallersInOrderAndLeavesTheRestWaiting()
         {
             var batch = new NetworkUtils.BatchManager();
             var first = batch.AddSubrequest(new HttpRequestMessage(HttpMethod.Get, new Uri("https://h/a")));
@@ -79,8 +79,8 @@ namespace Taldeno.Tests
             {
                 Subresponses = new[] { new NetworkUtils.BatchSubresponse { Body = "A" }, new NetworkUtils.BatchSubresponse { Body = "B", Status = 404 } }
             });
-            Assert.Equal("A", first.Task.Result);
-            Assert.Equal("B", second.Task.Result);
+            Assert.Equal("A", await first.Task);
+            Assert.Equal("B", await second.Task);
             Assert.False(third.Task.IsCompleted);
             Assert.Equal(new[] { "https://h/a", "https://h/b", "https://h/c" }, batch.GetSubrequests().Select(s => s.Url));
         }

@@ -70,44 +70,44 @@ namespace Taldeno.Tests
         }
 
         [Fact]
-        public void FormJudgeSelectAndNameGradeLocally()
+        public async Task FormJudgeSelectAndNameGradeLocally()
         {
             var form = Read<FormElement>("{'type':'form','choices':['un','una'],'correctIndex':1,'promptPieces':['',' casa']}");
-            Assert.True(form.Grade("una").Result.Correct);
-            Assert.False(form.Grade("un").Result.Correct);
+            Assert.True((await form.Grade("una")).Correct);
+            Assert.False((await form.Grade("un")).Correct);
 
             var judge = Read<JudgeElement>("{'type':'judge','choices':['a','b','c'],'correctIndices':[0,2]}");
             Assert.Equal(new[] { "a", "c" }, judge.CorrectSolutions);
-            Assert.True(judge.Grade(new HashSet<int> { 2, 0 }).Result.Correct);
-            Assert.False(judge.Grade(new HashSet<int> { 0 }).Result.Correct);
-            Assert.False(judge.Grade(null).Result.Correct);
+            Assert.True((await judge.Grade(new HashSet<int> { 2, 0 })).Correct);
+            Assert.False((await judge.Grade(new HashSet<int> { 0 })).Correct);
+            Assert.False((await judge.Grade(null)).Correct);
 
             var select = Read<SelectElement>("{'type':'select','prompt':'girl','correctIndex':1,'choices':[{'phrase':'el niño','image':'https://h/1'},{'phrase':'la niña','image':'https://h/2'}]}");
             Assert.Equal("Select the word for “girl”", select.Hint);
-            Assert.True(select.Grade("la niña").Result.Correct);
-            Assert.False(select.Grade("La niña").Result.Correct);
+            Assert.True((await select.Grade("la niña")).Correct);
+            Assert.False((await select.Grade("La niña")).Correct);
 
             var name = JsonConvert.DeserializeObject<NameElement>("{\"type\":\"name\",\"articles\":[\"l'\",\"le\"],\"correctSolutions\":[\"l'eau\"],\"images\":[\"https://h/water.png\"],\"prompt\":\"water\"}");
-            Assert.True(name.Grade(new Dictionary<string, string> { { "article", "l'" }, { "word", "eau" } }).Result.Correct);
+            Assert.True((await name.Grade(new Dictionary<string, string> { { "article", "l'" }, { "word", "eau" } })).Correct);
             Assert.Null(name.Guess);
         }
 
         [Fact]
-        public void TranslateGradesMatchingTilesLocallyAndTypedAnswersOnTheServer()
+        public async Task TranslateGradesMatchingTilesLocallyAndTypedAnswersOnTheServer()
         {
             var account = _server.Learner();
             DuoApi.ApiHost = _server.Url;
             DuoApp.Settings.JWT = account.Jwt;
             var session = _server.Call("POST", "/2016-04-13/sessions", new { type = "LESSON", skillId = "es-basics", lessonIndex = 2, fromLanguage = "en", learningLanguage = "es", challengeTypes = new[] { "translate" } }, account.Jwt).Json;
             var tiles = JsonConvert.DeserializeObject<TranslateElement>(session["challenges"][0].ToJsonString());
-            Assert.True(tiles.Grade(new[] { "El", "hombre" }).Result.Correct);
+            Assert.True((await tiles.Grade(new[] { "El", "hombre" })).Correct);
             Assert.Null(tiles.Guess);
-            Assert.False(tiles.Grade(new[] { "hombre", "El" }).Result.Correct);
+            Assert.False((await tiles.Grade(new[] { "hombre", "El" })).Correct);
             Assert.Equal("hombre El", tiles.Guess);
 
             var typed = JsonConvert.DeserializeObject<TranslateElement>(session["challenges"][1].ToJsonString());
-            Assert.True(typed.Grade("a woman").Result.Correct);
-            Assert.False(typed.Grade("a man").Result.Correct);
+            Assert.True((await typed.Grade("a woman")).Correct);
+            Assert.False((await typed.Grade("a man")).Correct);
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace Taldeno.Tests
         }
 
         [Fact]
-        public void StartSignedInPicksThePageForTheUserAndTheServer()
+        public async Task StartSignedInPicksThePageForTheUserAndTheServer()
         {
             Assert.Contains("== CoachPage ==", Launch(Server.Trial()));
             Dispose();
@@ -62,8 +62,8 @@ namespace Taldeno.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("TALDENO_API_HOST", Server.Url);
-                fresh.StopAsync().Wait();
-                killed.StopAsync().Wait();
+                await fresh.StopAsync();
+                await killed.StopAsync();
             }
         }
 
