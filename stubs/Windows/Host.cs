@@ -34,7 +34,7 @@ namespace Windows.UI.Xaml
         readonly object _gate = new object();
         readonly Queue<Action> _work = new Queue<Action>();
         readonly Queue<Action> _idleWork = new Queue<Action>();
-        readonly Queue<(string Command, int Seq)> _commands = new Queue<(string, int)>();
+        readonly Queue<(object Command, int Seq)> _commands = new Queue<(object, int)>();
         readonly List<FrameworkElement> _loaded = new List<FrameworkElement>();
         internal readonly List<(MessageDialog Dialog, TaskCompletionSource<IUICommand> Result)> Dialogs = new List<(MessageDialog, TaskCompletionSource<IUICommand>)>();
         readonly string _dataFolder;
@@ -60,7 +60,7 @@ namespace Windows.UI.Xaml
 
         internal static int RunConsole(Action build, string arguments)
         {
-            var host = new Host(Environment.GetEnvironmentVariable("TALDENO_DATA") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".taldeno"));
+            var host = new Host(ApplicationData.Folder);
             var reader = new Thread(() =>
             {
                 string line;
@@ -87,29 +87,26 @@ namespace Windows.UI.Xaml
         // Runs one console command on the dispatcher and answers the screen printed once it is idle.
         internal string Do(string command)
         {
-            int seq;
-            lock (_gate) seq = _seq;
-            Enqueue(command);
-            Wait(seq);
+            Wait(Enqueue(command));
             return Screen;
         }
 
-        // Runs code on the dispatcher thread and answers its result once the dispatcher is idle.
+        // Runs code on the dispatcher thread, as a command, and answers its result once the dispatcher is idle.
         internal T Call<T>(Func<T> func)
         {
             var result = default(T);
-            int seq;
-            lock (_gate) { seq = _seq++; _commands.Enqueue(("\u0001", seq)); Monitor.PulseAll(_gate); }
-            _calls.Enqueue(() => result = func());
-            Wait(seq);
+            Wait(Enqueue(new Action(() => result = func())));
             return result;
         }
 
-        readonly Queue<Action> _calls = new Queue<Action>();
-
-        void Enqueue(string command)
+        int Enqueue(object command)
         {
-            lock (_gate) { _commands.Enqueue((command, _seq++)); Monitor.PulseAll(_gate); }
+            lock (_gate)
+            {
+                _commands.Enqueue((command, _seq));
+                Monitor.PulseAll(_gate);
+                return _seq++;
+            }
         }
 
         void Wait(int seq)
@@ -126,6 +123,7 @@ namespace Windows.UI.Xaml
         void Run(Action build, string arguments)
         {
             Current = this;
+            Pending = 0;
             _context = new DispatcherContext(this);
             SynchronizationContext.SetSynchronizationContext(_context);
             Window.Current = new Window();
@@ -240,7 +238,7 @@ namespace Windows.UI.Xaml
                     Screen = Render();
                     Output(Screen);
                 }
-                (string Command, int Seq) next;
+                (object Command, int Seq) next;
                 lock (_gate)
                 {
                     _doneSeq = _seq - _commands.Count - 1;
@@ -254,14 +252,13 @@ namespace Windows.UI.Xaml
                     next = _commands.Dequeue();
                 }
                 _needsPrint = true;
-                if (next.Command == "\u0001")
+                if (next.Command is Action call)
                 {
-                    var call = _calls.Dequeue();
                     if (!Execute(call)) return;
                     continue;
                 }
                 Output("> " + next.Command);
-                if (!Execute(() => Command(next.Command))) return;
+                if (!Execute(() => Command((string)next.Command))) return;
             }
         }
 

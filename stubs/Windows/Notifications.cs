@@ -77,12 +77,10 @@ namespace Windows.UI.Notifications
     {
         public ScheduledToastNotification(XmlDocument content, DateTimeOffset deliveryTime)
         {
-            Content = content ?? throw new ArgumentNullException(nameof(content));
-            DeliveryTime = deliveryTime;
+            Content = content;
         }
 
         public XmlDocument Content { get; }
-        public DateTimeOffset DeliveryTime { get; }
         public string Tag { get; set; }
     }
 
@@ -90,12 +88,10 @@ namespace Windows.UI.Notifications
     {
         public ScheduledTileNotification(XmlDocument content, DateTimeOffset deliveryTime)
         {
-            Content = content ?? throw new ArgumentNullException(nameof(content));
-            DeliveryTime = deliveryTime;
+            Content = content;
         }
 
         public XmlDocument Content { get; }
-        public DateTimeOffset DeliveryTime { get; }
         public DateTimeOffset? ExpirationTime { get; set; }
         public string Tag { get; set; }
     }
@@ -109,8 +105,8 @@ namespace Windows.UI.Notifications
         // For the host: empties the scheduled toasts and tile updates.
         internal static void Reset()
         {
-            lock (Toasts) Toasts.Clear();
-            lock (Tiles) Tiles.Clear();
+            Toasts.Clear();
+            Tiles.Clear();
         }
 
         public static ToastNotifier CreateToastNotifier() { return new ToastNotifier(); }
@@ -131,20 +127,9 @@ namespace Windows.UI.Notifications
     {
         internal ToastNotifier() { }
 
-        public void AddToSchedule(ScheduledToastNotification scheduledToast)
-        {
-            lock (ToastNotificationManager.Toasts) ToastNotificationManager.Toasts.Add(scheduledToast);
-        }
-
-        public void RemoveFromSchedule(ScheduledToastNotification scheduledToast)
-        {
-            lock (ToastNotificationManager.Toasts) ToastNotificationManager.Toasts.Remove(scheduledToast);
-        }
-
-        public IReadOnlyList<ScheduledToastNotification> GetScheduledToastNotifications()
-        {
-            lock (ToastNotificationManager.Toasts) return ToastNotificationManager.Toasts.ToList();
-        }
+        public void AddToSchedule(ScheduledToastNotification scheduledToast) { ToastNotificationManager.Toasts.Add(scheduledToast); }
+        public void RemoveFromSchedule(ScheduledToastNotification scheduledToast) { ToastNotificationManager.Toasts.Remove(scheduledToast); }
+        public IReadOnlyList<ScheduledToastNotification> GetScheduledToastNotifications() { return ToastNotificationManager.Toasts.ToList(); }
     }
 
     public static class TileUpdateManager
@@ -172,20 +157,9 @@ namespace Windows.UI.Notifications
     {
         internal TileUpdater() { }
 
-        public void AddToSchedule(ScheduledTileNotification scheduledTile)
-        {
-            lock (ToastNotificationManager.Tiles) ToastNotificationManager.Tiles.Add(scheduledTile);
-        }
-
-        public void RemoveFromSchedule(ScheduledTileNotification scheduledTile)
-        {
-            lock (ToastNotificationManager.Tiles) ToastNotificationManager.Tiles.Remove(scheduledTile);
-        }
-
-        public IReadOnlyList<ScheduledTileNotification> GetScheduledTileNotifications()
-        {
-            lock (ToastNotificationManager.Tiles) return ToastNotificationManager.Tiles.ToList();
-        }
+        public void AddToSchedule(ScheduledTileNotification scheduledTile) { ToastNotificationManager.Tiles.Add(scheduledTile); }
+        public void RemoveFromSchedule(ScheduledTileNotification scheduledTile) { ToastNotificationManager.Tiles.Remove(scheduledTile); }
+        public IReadOnlyList<ScheduledTileNotification> GetScheduledTileNotifications() { return ToastNotificationManager.Tiles.ToList(); }
 
         // Clears the tile shown now; no tile is shown here, and scheduled updates stay.
         public void Clear() { }
