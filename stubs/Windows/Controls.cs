@@ -43,10 +43,7 @@ namespace Windows.UI.Xaml.Controls
     {
         public bool IsEnabled { get; set; } = true;
         public bool IsTabStop { get; set; } = true;
-        public Brush Foreground { get; set; }
-        public Brush Background { get; set; }
         public Thickness Padding { get; set; }
-        public double FontSize { get; set; } = 15;
 
         public bool Focus(FocusState value)
         {
@@ -410,8 +407,6 @@ namespace Windows.UI.Xaml.Controls
         public RichTextBlock() { Blocks = new BlockCollection(this); }
         public BlockCollection Blocks { get; }
         public TextWrapping TextWrapping { get; set; }
-        public Brush Foreground { get; set; }
-        public double FontSize { get; set; } = 15;
         internal override IEnumerable<DependencyObject> TreeChildren() { return Blocks; }
     }
 
@@ -523,14 +518,10 @@ namespace Windows.UI.Xaml.Controls
         public IconElement Icon { get; set; }
     }
 
-    public class IconElement : FrameworkElement
-    {
-        public Brush Foreground { get; set; }
-    }
+    public class IconElement : FrameworkElement { }
 
     public sealed class SymbolIcon : IconElement
     {
-        public SymbolIcon() { }
         public SymbolIcon(Symbol symbol) { Symbol = symbol; }
         public Symbol Symbol { get; set; }
     }
@@ -548,7 +539,6 @@ namespace Windows.UI.Xaml.Controls
     public sealed class Image : FrameworkElement
     {
         public ImageSource Source { get; set; }
-        public Stretch Stretch { get; set; }
         public event RoutedEventHandler ImageOpened { add { On("ImageOpened", value); } remove { Off("ImageOpened", value); } }
     }
 
@@ -765,17 +755,9 @@ namespace Windows.UI.Xaml.Controls.Primitives
         internal override void Toggle() { IsChecked = IsChecked != true; }
     }
 
-    public class RangeBase : Control
-    {
-        public double Value { get; set; }
-        public double Minimum { get; set; }
-        public double Maximum { get; set; } = 100;
-    }
+    public class RangeBase : Control { }
 
-    public class Selector : ItemsControl
-    {
-        public int SelectedIndex { get; set; } = -1;
-    }
+    public class Selector : ItemsControl { }
 
     public class SelectorItem : ContentControl { }
 }

@@ -36,10 +36,7 @@ namespace Windows.UI.Xaml.Media
 {
     public enum Stretch { None, Fill, Uniform, UniformToFill }
 
-    public class Brush : DependencyObject
-    {
-        public double Opacity { get; set; } = 1;
-    }
+    public class Brush : DependencyObject { }
 
     public sealed class SolidColorBrush : Brush
     {
@@ -115,8 +112,6 @@ namespace Windows.UI.Xaml.Shapes
     }
 
     public sealed class Path : Shape { }
-
-    public sealed class Rectangle : Shape { }
 }
 
 namespace Windows.UI.Xaml.Documents
@@ -124,7 +119,6 @@ namespace Windows.UI.Xaml.Documents
     public abstract class TextElement : DependencyObject
     {
         public Brush Foreground { get; set; }
-        public double FontSize { get; set; } = 15;
     }
 
     public abstract class Inline : TextElement { }

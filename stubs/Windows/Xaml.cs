@@ -104,7 +104,6 @@ namespace Windows.UI.Xaml
             if (child == null) return;
             child.TreeParent = this;
             if (IsLive) child.SetLive(true);
-            else if (child is FrameworkElement fe) fe.RefreshBindings();
         }
 
         internal void Orphan(DependencyObject child)
@@ -303,7 +302,7 @@ namespace Windows.UI.Xaml
 
         public object FindName(string name)
         {
-            return FindInScope(name) ?? Descendants(this).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == name);
+            return FindInScope(name);
         }
 
         internal static IEnumerable<DependencyObject> Descendants(DependencyObject root)
