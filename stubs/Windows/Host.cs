@@ -38,6 +38,7 @@ namespace Windows.UI.Xaml
         readonly List<FrameworkElement> _loaded = new List<FrameworkElement>();
         internal readonly List<(MessageDialog Dialog, TaskCompletionSource<IUICommand> Result)> Dialogs = new List<(MessageDialog, TaskCompletionSource<IUICommand>)>();
         readonly string _dataFolder;
+        string _reminders = "reminders: none";
         DispatcherContext _context;
         Thread _thread;
         int _activity, _seq, _doneSeq = -2, _exitCode;
@@ -131,7 +132,6 @@ namespace Windows.UI.Xaml
             HardwareButtons.Reset();
             InputPane.Reset();
             Windows.UI.Notifications.ToastNotificationManager.Reset();
-            SecondaryTile.Reset();
             ApplicationData.Open(_dataFolder);
             var marker = Path.Combine(_dataFolder, ".terminated");
             var previous = File.Exists(marker) ? ApplicationExecutionState.Terminated : ApplicationExecutionState.NotRunning;
@@ -237,6 +237,8 @@ namespace Windows.UI.Xaml
                     _needsPrint = false;
                     Screen = Render();
                     Output(Screen);
+                    var reminders = Windows.UI.Notifications.ToastNotificationManager.Describe();
+                    if (reminders != _reminders) Print(_reminders = reminders);
                 }
                 (object Command, int Seq) next;
                 lock (_gate)

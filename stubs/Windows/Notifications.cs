@@ -1,5 +1,5 @@
 // Stand-in for the Windows Runtime: Windows.Data.Xml.Dom (over System.Xml) and Windows.UI.Notifications
-// (toast and tile templates; toasts and tile updates scheduled in memory).
+// (toast and tile templates; toasts and tile updates scheduled in memory, the toasts shown to the host).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -78,9 +78,11 @@ namespace Windows.UI.Notifications
         public ScheduledToastNotification(XmlDocument content, DateTimeOffset deliveryTime)
         {
             Content = content;
+            DeliveryTime = deliveryTime;
         }
 
         public XmlDocument Content { get; }
+        public DateTimeOffset DeliveryTime { get; }
         public string Tag { get; set; }
     }
 
@@ -107,6 +109,15 @@ namespace Windows.UI.Notifications
         {
             Toasts.Clear();
             Tiles.Clear();
+        }
+
+        // For the host: the scheduled toasts as one line, each text with its delivery dates in order.
+        internal static string Describe()
+        {
+            if (Toasts.Count == 0) return "reminders: none";
+            return "reminders: " + string.Join("; ", Toasts.OrderBy(t => t.DeliveryTime)
+                .GroupBy(t => string.Join(" ", t.Content.GetElementsByTagName("text").Select(n => n.InnerText).Where(x => x.Length > 0)))
+                .Select(g => g.Key + " on " + string.Join(", ", g.Select(t => t.DeliveryTime.LocalDateTime.ToString("yyyy-MM-dd")))));
         }
 
         public static ToastNotifier CreateToastNotifier() { return new ToastNotifier(); }

@@ -1,6 +1,6 @@
 // Stand-in for the Windows Runtime: the services outside the UI (package version, string resources and
-// the resource map, languages, device information, launcher, keys, e-mail, Store, secondary tiles) and
-// the namespaces the program only imports.
+// the resource map, languages, device information, launcher, keys, e-mail, Store, secondary tiles kept in
+// the data folder) and the namespaces the program only imports.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Windows.Foundation;
@@ -267,9 +268,6 @@ namespace Windows.UI.StartScreen
 
     public sealed class SecondaryTile
     {
-        // The pinned tiles: id and launch arguments.
-        static readonly Dictionary<string, string> Pinned = new Dictionary<string, string>();
-
         public SecondaryTile() { }
         public SecondaryTile(string tileId) { TileId = tileId; }
 
@@ -280,34 +278,48 @@ namespace Windows.UI.StartScreen
 
         public static bool Exists(string tileId)
         {
-            lock (Pinned) return Pinned.ContainsKey(tileId);
+            return ArgumentsOf(tileId) != null;
         }
 
         public IAsyncOperation<bool> RequestCreateAsync()
         {
-            lock (Pinned) Pinned[TileId] = Arguments ?? "";
+            var pinned = Pinned();
+            pinned[TileId] = Arguments ?? "";
+            Save(pinned);
             Windows.UI.Xaml.Host.Print("pinned: " + TileId + " " + Arguments);
             return AsyncInfo.Run(token => Task.FromResult(true));
         }
 
         public IAsyncOperation<bool> RequestDeleteAsync()
         {
-            bool removed;
-            lock (Pinned) removed = Pinned.Remove(TileId);
-            if (removed) Windows.UI.Xaml.Host.Print("unpinned: " + TileId);
+            var pinned = Pinned();
+            var removed = pinned.Remove(TileId);
+            if (removed)
+            {
+                Save(pinned);
+                Windows.UI.Xaml.Host.Print("unpinned: " + TileId);
+            }
             return AsyncInfo.Run(token => Task.FromResult(removed));
         }
 
         // For the host: the launch arguments of a pinned tile, null when it is not pinned.
         internal static string ArgumentsOf(string tileId)
         {
-            lock (Pinned) return Pinned.TryGetValue(tileId, out var arguments) ? arguments : null;
+            return Pinned().TryGetValue(tileId, out var arguments) ? arguments : null;
         }
 
-        // For the host: unpins every tile.
-        internal static void Reset()
+        // The pinned tiles, id and launch arguments, kept in tiles.json of the data folder so that they
+        // last between runs.
+        static string FilePath { get { return Path.Combine(Windows.Storage.ApplicationData.Folder, "tiles.json"); } }
+
+        static Dictionary<string, string> Pinned()
         {
-            lock (Pinned) Pinned.Clear();
+            return File.Exists(FilePath) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) : new Dictionary<string, string>();
+        }
+
+        static void Save(Dictionary<string, string> pinned)
+        {
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(pinned));
         }
     }
 }
