@@ -6,6 +6,7 @@ namespace Taldeno
     using System.Threading.Tasks;
     using Windows.ApplicationModel;
     using Windows.Security.ExchangeActiveSyncProvisioning;
+    using Windows.System.Profile;
     using Windows.UI.Xaml;
     using Windows.UI.Xaml.Media;
     using Taldeno.Extensions;
@@ -25,7 +26,7 @@ namespace Taldeno
         {
             Settings = new Settings();
             DeviceInfo = new EasClientDeviceInformation();
-            DeviceFamily = null;
+            DeviceFamily = AnalyticsInfo.VersionInfo.DeviceFamily;
 
             var packageId = new PackageVersion {
                 Major = 1,
@@ -114,8 +115,7 @@ namespace Taldeno
 
         public static bool NeedsScrollbars {
             get {
-                // Only desktop windows shorter than 400 units get scrollbars; DeviceFamily is set
-                // to null here, so this is false.
+                // Only desktop windows shorter than 400 units get scrollbars.
                 if (DeviceFamily == "Windows.Desktop") {
                     return Window.Current.Bounds.Height < 400;
                 }

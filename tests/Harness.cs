@@ -103,6 +103,7 @@ namespace Taldeno.Tests
             DuoApp.RegisteredProperties.Clear();
             HomePage.TreeCache = null;
             typeof(HomePage).GetField("_launchRecorded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            ((HashSet<string>)typeof(Taldeno.Util.StorageUtils).GetField("cachedFiles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             Host = Host.Launch(() => new App(), Folder, arguments);
             return Host.Screen;
         }

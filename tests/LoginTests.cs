@@ -84,6 +84,7 @@ namespace Taldeno.Tests
             Assert.Contains("That email address is not valid.", Do("tap registerOk"));
             Assert.Contains("The password must have at least 6 characters.", Do("choose Close", "type registerEmail " + Email(), "type registerPassword short", "tap registerOk"));
             Assert.Contains("That email address is already taken.", Do("choose Close", "type registerEmail " + taken, "type registerPassword secret1", "tap registerOk"));
+            Assert.Contains("That email address is already taken.", Do("choose Close", "tap registerOk"));
 
             var email = Email();
             Assert.Contains("== SkillPage ==", Do("choose Close", "type registerEmail " + email, "tap registerOk"));

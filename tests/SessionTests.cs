@@ -1,4 +1,5 @@
 using Taldeno.Models;
+using Windows.UI.ViewManagement;
 using Windows.UI.Xaml;
 using Xunit;
 
@@ -76,6 +77,7 @@ namespace Taldeno.Tests
             screen = Do("tap mujer");
             Assert.Contains("text: woman", screen);
             Assert.DoesNotContain("New words are orange.", screen);
+            Assert.Contains("text: 1) a (f.)", Do("tap Una"));
         }
 
         [Fact]
@@ -98,10 +100,32 @@ namespace Taldeno.Tests
         {
             Launch(Server.Learner());
             Do("tap basics", "tap Start lesson 1");
+            var session = Call(() => (FrameworkElement)((Windows.UI.Xaml.Controls.Frame)Window.Current.Content).Content);
             Assert.Contains("choose: Quit | Stay", Do("back"));
             Assert.Contains("== SessionPage ==", Do("choose Stay"));
             Assert.Contains("== SessionPage ==", Do("back", "back"));
             Assert.Contains("== SkillPage ==", Do("back", "choose Quit"));
+            // The page left behind no longer follows the on-screen keyboard.
+            Assert.Equal(30, Call(() =>
+            {
+                InputPane.GetForCurrentView().Show(true);
+                return ((FrameworkElement)session.FindName("LayoutRoot")).Margin.Top;
+            }));
+        }
+
+        [Fact]
+        public void ChallengeAudioIsPlayedFromTheCacheOnceAWholeFileIsThere()
+        {
+            Launch(Server.Learner());
+            Do("tap basics", "tap Start lesson 1", "tap la niña");
+            var url = new Uri(Host.Log.Last(l => l.StartsWith("play: ")).Substring(6));
+            // The stand-in serves no audio: the failed download leaves no file behind.
+            var cache = Path.Combine(Folder, "LocalCache");
+            Assert.Empty(Directory.GetFiles(cache));
+
+            File.WriteAllBytes(Path.Combine(cache, Uri.EscapeDataString(url.AbsoluteUri)), new byte[4000]);
+            Do("tap la niña", "tap la niña");
+            Assert.StartsWith("play: file://", Host.Log.Last(l => l.StartsWith("play: ")));
         }
     }
 }

@@ -95,8 +95,8 @@ namespace Taldeno.Controls {
 
 			try {
 				await Task.Delay(50); // Just to make sure hint loading has probably finished
-				// Tag must hold a Task<Hint>. Any failure ends hint setup silently, and if it
-				// comes before the inlines are cleared, the plain prompt stays.
+				// Tag must hold a Task<Hint>. Any failure ends hint setup and leaves the plain
+				// prompt.
 				var hint = await (Task<Hint>)tb.Tag;
 				await Task.Delay(50); // be pretty sure Line layout is done
 				// Cleared before rebuilding, since the Add into _hintTables throws on a duplicate
@@ -150,7 +150,13 @@ namespace Taldeno.Controls {
 						Style = Utils.GetStyle("HintCell")
 					}).FireAndForget();
 				}
-			} catch {}
+			} catch {
+				paragraph.Inlines.Clear();
+
+				foreach (var inline in ((TranslateElement)DataContext).Inlines) {
+					paragraph.Inlines.Add(inline);
+				}
+			}
 		}
 
 		private Grid ConstructHintPopover(HintTable hintTable) {
@@ -212,7 +218,7 @@ namespace Taldeno.Controls {
 								tb.Inlines.Add(new Run { Text = s.Substring(0, p) });
 							}
 
-							var q = s.IndexOf(")", StringComparison.Ordinal);
+							var q = s.IndexOf(")", p, StringComparison.Ordinal);
 
 							if (q < 0) {
 								q = s.Length - 1;

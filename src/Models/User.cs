@@ -77,9 +77,7 @@ namespace Taldeno.Models {
                     .TotalSeconds;
 
                 int pointsEarnedToday = 0;
-                // This sums the gains of DuoApp.User, not of this instance, so on any other User
-                // object it reports the signed-in user's points.
-                foreach (XpEvent xpGain in DuoApp.User.XpGains) {
+                foreach (XpEvent xpGain in XpGains) {
                     if (now - xpGain.Time < todayCutoff) {
                         pointsEarnedToday += xpGain.Xp;
                     }

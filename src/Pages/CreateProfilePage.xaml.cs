@@ -118,6 +118,7 @@ namespace Taldeno.Pages
 			{
 				_requestInProgress = false;
 				loadingIndicator.Visibility = Visibility.Collapsed;
+				GraphicsUtils.EnableDisableSubmit(registerEmail);
 			}
 		}
 

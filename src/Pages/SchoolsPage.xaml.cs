@@ -48,8 +48,9 @@ namespace Taldeno.Pages
         {
             if (e.Key != VirtualKey.Enter)
                 return;
-            // Enter only saves when no further input box takes focus.
-            if (GraphicsUtils.FocusNextInputBox(sender as FrameworkElement))
+            // Enter only saves when no further input box takes focus, and not while a save is
+            // pending.
+            if (GraphicsUtils.FocusNextInputBox(sender as FrameworkElement) || !this.saveButton.IsEnabled)
                 return;
 
             this.saveButton.Focus(FocusState.Programmatic);

@@ -213,6 +213,15 @@ namespace Taldeno.Pages
 			}
 		}
 
+		protected override void OnNavigatedFrom(NavigationEventArgs e)
+		{
+			base.OnNavigatedFrom(e);
+
+			var keyboard = InputPane.GetForCurrentView();
+			keyboard.Showing -= keyboard_Showing;
+			keyboard.Hiding -= keyboard_Hiding;
+		}
+
 		protected override void OnNavigatingFrom(NavigatingCancelEventArgs e)
 		{
 			// A confirmed leave, or a page whose session failed to load, exits without the quit
@@ -779,6 +788,8 @@ namespace Taldeno.Pages
 			// The offset between the pointer and the ribbon is kept so dragging moves the ribbon
 			// without a jump.
 			_pressedY = e.GetCurrentPoint(this).Position.Y - ribbonTransform.Y;
+			// Capture keeps the release coming to the ribbon even if the finger slides off it.
+			this.ribbon.CapturePointer(e.Pointer);
 			this.ribbon.PointerMoved += ribbon_PointerMoved;
 			e.Handled = true;
 		}

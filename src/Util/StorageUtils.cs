@@ -34,11 +34,15 @@ namespace Taldeno.Util {
 			var filename = Uri.EscapeDataString(uri.AbsoluteUri);
 			StorageFile file;
 			try {
-				// FailIfExists makes a second request for the same URI throw here and return, so
-				// two downloads never write one file.
+				// FailIfExists makes a second request for the same URI throw here, so two downloads
+				// never write one file; a file kept from an earlier run is served from then on.
 				file = await rootFolder.CreateFileAsync(filename, CreationCollisionOption.FailIfExists);
 			}
 			catch {
+				var existing = await rootFolder.GetFileAsync(filename);
+				if ((await existing.GetBasicPropertiesAsync()).Size > MinFileSizeConsideredValid) {
+					cachedFiles.Add(filename);
+				}
 				return;
 			}
 			try {
@@ -51,6 +55,8 @@ namespace Taldeno.Util {
 				}
 			}
 			catch {
+				// A failed download leaves no file, so a later request fetches it again.
+				await file.DeleteAsync(StorageDeleteOption.PermanentDelete);
 			}
 		}
 

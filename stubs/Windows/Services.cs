@@ -187,6 +187,20 @@ namespace Windows.Security.ExchangeActiveSyncProvisioning
     }
 }
 
+namespace Windows.System.Profile
+{
+    public static class AnalyticsInfo
+    {
+        public static AnalyticsVersionInfo VersionInfo { get; } = new AnalyticsVersionInfo();
+    }
+
+    // The host stands in for the phone the client is built for.
+    public sealed class AnalyticsVersionInfo
+    {
+        public string DeviceFamily { get { return "Windows.Mobile"; } }
+    }
+}
+
 namespace Windows.System
 {
     public enum VirtualKey { None = 0, Enter = 13 }
